@@ -546,7 +546,8 @@ namespace DBDPlugin_ModelGenerator
 				XmlElement xrelationDestColumn = this.ForeignKeyCorrespondingDestColumn (xmlRelation, xsrcPrimaryKeyColumn);
 				string paramAdapterMethodName = this.DbParamAdapterMethodName (xrelationDestColumn);
 
-				outf.WriteLine (tabs + this.ColumnName (xrelationDestColumn) + " = '.$this->parent->datasource->" + paramAdapterMethodName + " ($this->parent->keyarray ['" + this.ColumnName (xsrcPrimaryKeyColumn) + "']).'");
+				outf.WriteLine (tabs + separator + this.ColumnName (xrelationDestColumn) + " = '.$this->parent->datasource->" + paramAdapterMethodName + " ($this->parent->keyarray ['" + this.ColumnName (xsrcPrimaryKeyColumn) + "']).'");
+				separator = "AND ";
 			}
 
 			outf.Write (tabs + "ORDER BY ");
@@ -1277,7 +1278,7 @@ namespace DBDPlugin_ModelGenerator
 
 			this.IncreaseTabs (ref tabs);
 
-			outf.WriteLine (tabs + "return $" + relationVariableName + " != NULL? $" + relationVariableName + "->parent: NULL;");
+			outf.WriteLine (tabs + "return $this->" + relationVariableName + " != NULL? $this->" + relationVariableName + "->parent: NULL;");
 
 			this.DecreaseTabs (ref tabs);
 
@@ -1820,9 +1821,8 @@ namespace DBDPlugin_ModelGenerator
 				
 						outf.Write (tabs + this.ColumnName (xdestColumn) + " = '.$this->datasource->" + paramAdapterMethodName + "(" + data + ").'");
 
-						// Multiple key conditions are joined with "," here, while the other
-						// queries join them with AND.
-						separator = ",";
+						// Multiple key conditions are joined with AND, as in the other queries.
+						separator = " AND";
 						
 						paramIndex++;
 					}
