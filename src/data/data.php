@@ -45,7 +45,8 @@
 
 		function handle (& $persistent, & $keyarray)
 		{
-			$key = $this->key ($this->root_entity (get_class ($persistent)), $keyarray);
+			$entity = get_class ($persistent);
+			$key = $this->key ($this->root_entity ($entity), $keyarray);
 
 			if (isset ($this->datas [$key]))
 				$data = & $this->datas [$key];
@@ -53,7 +54,7 @@
 			{
 				// A key with a NULL is an auto-increment key: the DAO constructor inserts the row.
 				$inserted = $this->array_contains_null ($keyarray);
-				$class = $this->data_class (get_class ($persistent));
+				$class = $this->data_class ($entity);
 				$data = & new $class ($this, $persistent, $keyarray);
 
 				if (!$inserted)
