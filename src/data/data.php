@@ -28,6 +28,15 @@
 			return $entity.'_data_?DBTYPE?';
 		}
 
+		// A DAO of the entity with no row, for what does not depend on one.
+		function & keyless_data ($entity)
+		{
+			$null = NULL;
+			$class = $this->data_class ($entity);
+			$data = & new $class ($this, $null, $null);
+			return $data;
+		}
+
 		function root_entity ($entity)
 		{
 			$class = $this->data_class ($entity);
@@ -78,12 +87,12 @@
 				do
 				{
 					$entity = $subtype;
-					$class = $this->data_class ($entity);
-					$probe = & new $class ($this, $null, $null);
+					$probe = & $this->keyless_data ($entity);
 					$subtype = strtolower ($probe->persistent_subtype ($keyarray));
 				}
 				while ($subtype != $entity);
 
+				$class = $this->data_class ($entity);
 				$this->datas [$key] = & new $class ($this, $null, $keyarray);
 
 				// A row that the caller has fetched already fills the DAO without a query.
@@ -99,8 +108,7 @@
 		function & query_unwrapped_data ($entity, $query)
 		{
 			$null = NULL;
-			$class = $this->data_class ($entity);
-			$reader = & new $class ($this, $null, $null);
+			$reader = & $this->keyless_data ($entity);
 			$datas = array ();
 
 			$time = $this->get_time ();
@@ -123,12 +131,10 @@
 		function export ($filename)
 		{
 			$file = gzopen ($filename, 'w9');
-			$null = NULL;
 
 			foreach (array (?TABLES?) as $entity)
 			{
-				$class = $this->data_class ($entity);
-				$data = & new $class ($this, $null, $null);
+				$data = & $this->keyless_data ($entity);
 				$data->export ($file);
 			}
 
