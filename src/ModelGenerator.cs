@@ -693,6 +693,7 @@ namespace DBDPlugin_ModelGenerator
 		private void GenerateCreateConstructorParamsFromKeyArray (XmlElement xmlTable, TextWriter outf)
 		{
 			XmlNodeList xkeyColumns = this.PrimaryKeyColumns (xmlTable);
+			ArrayList xrelationsWritten = new ArrayList ();
 			int index = 0;
 
 			foreach (XmlElement xcolumn in xkeyColumns)
@@ -706,6 +707,10 @@ namespace DBDPlugin_ModelGenerator
 				if (xrelationsEnd.Count > 0 && !this.IsGeneralization (xrelationsEnd))
 				{
 					XmlElement xrelationEnd = (XmlElement) xrelationsEnd [0];
+
+					if (!this.IsFirstColumnOfRelation (xrelationsWritten, xrelationEnd))
+						continue;
+
 					string relationName = this.RelationName (xrelationEnd);
 					string destColumnName = this.ForeignKeyCorrespondingStartColumnName (xrelationEnd, xsrcColumn);
 
@@ -885,6 +890,7 @@ namespace DBDPlugin_ModelGenerator
 		private void GenerateConstructorParametersDeclaration (XmlElement xmlTable, TextWriter outf)
 		{
 			XmlNodeList xkeyColumns = this.PrimaryKeyColumns (xmlTable);
+			ArrayList xrelationsWritten = new ArrayList ();
 
 			foreach (XmlElement xcolumn in xkeyColumns)
 			{
@@ -903,11 +909,12 @@ namespace DBDPlugin_ModelGenerator
 					else
 					{
 						// A key column covered by several relations adds one by-reference
-						// parameter for each relation.
+						// parameter for each relation not already declared at an earlier column.
 						foreach (XmlElement xrelation in xrelationsEnd)
 						{
 							string relationName = this.RelationName (xrelation);
-							outf.Write (", & $"  + relationName);
+							if (this.IsFirstColumnOfRelation (xrelationsWritten, xrelation))
+								outf.Write (", & $"  + relationName);
 						}
 					}
 				}
@@ -917,6 +924,7 @@ namespace DBDPlugin_ModelGenerator
 		private void GenerateConstructorParametersPassing (XmlElement xmlTable, TextWriter outf)
 		{
 			XmlNodeList xkeyColumns = this.PrimaryKeyColumns (xmlTable);
+			ArrayList xrelationsWritten = new ArrayList ();
 			
 			foreach (XmlElement xcolumn in xkeyColumns)
 			{
@@ -927,7 +935,8 @@ namespace DBDPlugin_ModelGenerator
 				else
 				{
 					foreach (XmlElement xrelation in xrelationsEnd)
-						outf.Write (", $" + this.RelationName (xrelation));
+						if (this.IsFirstColumnOfRelation (xrelationsWritten, xrelation))
+							outf.Write (", $" + this.RelationName (xrelation));
 				}
 			}
 		}
@@ -1095,12 +1104,13 @@ namespace DBDPlugin_ModelGenerator
 		private void GenerateFields (XmlElement xmlTable, TextWriter outf, ref string tabs)
 		{
 			XmlNodeList xcolumns = xmlTable.SelectNodes ("COLUMNS/COLUMN");
+			ArrayList xrelationsWritten = new ArrayList ();
 			
 			foreach (XmlElement xcolumn in xcolumns)
-				this.GenerateField (xmlTable, xcolumn, outf, ref tabs);
+				this.GenerateField (xmlTable, xcolumn, xrelationsWritten, outf, ref tabs);
 		}
 
-		private void GenerateField (XmlElement xmlTable, XmlElement xmlColumn, TextWriter outf, ref string tabs)
+		private void GenerateField (XmlElement xmlTable, XmlElement xmlColumn, ArrayList xmlRelationsWritten, TextWriter outf, ref string tabs)
 		{
 			XmlNodeList xrelationsEnd = this.RelationsEnd (xmlColumn);
 			
@@ -1108,7 +1118,21 @@ namespace DBDPlugin_ModelGenerator
 				this.GenerateFieldDaoDelegate (xmlColumn, null, outf, ref tabs);
 			
 			foreach (XmlElement xrelationEnd in xrelationsEnd)
-				this.GenerateFieldDaoDelegate (xmlColumn, xrelationEnd, outf, ref tabs);
+				if (this.IsFirstColumnOfRelation (xmlRelationsWritten, xrelationEnd))
+					this.GenerateFieldDaoDelegate (xmlColumn, xrelationEnd, outf, ref tabs);
+		}
+
+		/// <summary>
+		/// True at the first column of a relation met in one pass over a table's columns, so a
+		/// relation over several columns is written once.
+		/// </summary>
+		private bool IsFirstColumnOfRelation (ArrayList xmlRelationsWritten, XmlElement xmlRelation)
+		{
+			if (xmlRelationsWritten.Contains (xmlRelation))
+				return false;
+
+			xmlRelationsWritten.Add (xmlRelation);
+			return true;
 		}
 
 		private void GenerateFieldDaoDelegate (XmlElement xmlColumn, XmlElement xmlRelation, TextWriter outf, ref string tabs)

@@ -116,29 +116,49 @@ namespace DBDPlugin_ModelGenerator.Tests
 <DATATYPES><DATATYPE ID=""5"" TypeName=""INTEGER"" /></DATATYPES></SETTINGS><METADATA><TABLES>
 <TABLE ID=""1"" Tablename=""pair""><COLUMNS>
 <COLUMN ColName=""K1"" PrimaryKey=""1"" idDatatype=""5"" /><COLUMN ColName=""K2"" PrimaryKey=""1"" idDatatype=""5"" />
-</COLUMNS><RELATIONS_START><RELATION_START ID=""10"" /><RELATION_START ID=""11"" /></RELATIONS_START></TABLE>
+</COLUMNS><RELATIONS_START><RELATION_START ID=""10"" /><RELATION_START ID=""11"" /><RELATION_START ID=""12"" /></RELATIONS_START></TABLE>
 <TABLE ID=""2"" Tablename=""special_pair""><COLUMNS>
 <COLUMN ColName=""K1"" PrimaryKey=""1"" idDatatype=""5"" /><COLUMN ColName=""K2"" PrimaryKey=""1"" idDatatype=""5"" />
 </COLUMNS><RELATIONS_END><RELATION_END ID=""10"" /></RELATIONS_END></TABLE>
 <TABLE ID=""3"" Tablename=""item""><COLUMNS>
 <COLUMN ColName=""ID"" PrimaryKey=""1"" idDatatype=""5"" /><COLUMN ColName=""P1"" PrimaryKey=""0"" idDatatype=""5"" /><COLUMN ColName=""P2"" PrimaryKey=""0"" idDatatype=""5"" />
-</COLUMNS><RELATIONS_END><RELATION_END ID=""11"" /></RELATIONS_END></TABLE></TABLES><RELATIONS>
+</COLUMNS><RELATIONS_END><RELATION_END ID=""11"" /></RELATIONS_END></TABLE>
+<TABLE ID=""4"" Tablename=""part""><COLUMNS>
+<COLUMN ColName=""K1"" PrimaryKey=""1"" idDatatype=""5"" /><COLUMN ColName=""K2"" PrimaryKey=""1"" idDatatype=""5"" /><COLUMN ColName=""NO"" PrimaryKey=""1"" idDatatype=""5"" />
+</COLUMNS><RELATIONS_END><RELATION_END ID=""12"" /></RELATIONS_END></TABLE></TABLES><RELATIONS>
 <RELATION ID=""10"" RelationName=""special"" Kind=""4"" SrcTable=""1"" DestTable=""2"" FKFields=""K1=K1\nK2=K2\n"" />
 <RELATION ID=""11"" RelationName=""owner"" Kind=""2"" SrcTable=""1"" DestTable=""3"" FKFields=""K1=P1\nK2=P2\n"" />
+<RELATION ID=""12"" RelationName=""whole"" Kind=""1"" SrcTable=""1"" DestTable=""4"" FKFields=""K1=K1\nK2=K2\n"" />
 </RELATIONS></METADATA></DBMODEL>";
 
-		[Fact]
-		public void TwoColumnKeyConditionsAreJoinedWithAnd ()
+		private static string GenerateTwoColumnKeyModel ()
 		{
 			string folder = Generation.NewFolder ();
 			string model = Path.Combine (folder, "keys.xml");
 			File.WriteAllText (model, TwoColumnKeyModel);
 			Assert.StartsWith ("Done", Generation.Generate (model, folder, false));
+			return Path.Combine (folder, "keys");
+		}
 
-			string dao = Regex.Replace (File.ReadAllText (Path.Combine (folder, "keys/data/pair_data_mysql.php")), @"\s+", " ");
+		[Fact]
+		public void TwoColumnKeyConditionsAreJoinedWithAnd ()
+		{
+			string dao = Regex.Replace (File.ReadAllText (Path.Combine (GenerateTwoColumnKeyModel (), "data/pair_data_mysql.php")), @"\s+", " ");
 
 			Assert.Contains ("WHERE P1 = '.$this->parent->datasource->param_integer ($this->parent->keyarray ['K1']).' AND P2 = '.$this->parent->datasource->param_integer ($this->parent->keyarray ['K2']).' ORDER BY ID ASC", dao);
 			Assert.Contains ("FROM special_pair WHERE K1 = '.$this->datasource->param_integer($keyarray ['K1']).' AND K2 = '.$this->datasource->param_integer($keyarray ['K2']).' ';", dao);
+		}
+
+		[Fact]
+		public void ARelationOverTwoColumnsIsWrittenOnce ()
+		{
+			string output = GenerateTwoColumnKeyModel ();
+			string item = File.ReadAllText (Path.Combine (output, "model/item.php"));
+
+			Assert.Single (Regex.Matches (item, @"function\W+get_owner\b"));
+			Assert.Single (Regex.Matches (item, @"function\W+set_owner\b"));
+			Assert.Contains ("function part(& $model, & $whole, $no)", File.ReadAllText (Path.Combine (output, "model/part.php")));
+			Assert.Contains ("new part ($this->datasource->model, $whole, $this->no)", File.ReadAllText (Path.Combine (output, "data/part_data_mysql.php")));
 		}
 
 		[Fact]
