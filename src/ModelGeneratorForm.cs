@@ -34,6 +34,9 @@ namespace DBDPlugin_ModelGenerator
 			this.generate.SetBounds (10, 100, 90, 25);
 			this.progress.SetBounds (110, 100, 300, 25);
 			this.outcome.SetBounds (10, 135, 400, 30);
+			// The outcome label grows with a message of several lines, and the window with it.
+			this.outcome.AutoSize = true;
+			this.AutoSize = true;
 			this.Controls.AddRange (new Control[] {this.force, this.generate, this.progress, this.outcome});
 
 			this.outputDir.Text = modelGenerator.OutputDir;

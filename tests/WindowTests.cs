@@ -72,7 +72,17 @@ namespace DBDPlugin_ModelGenerator.Tests
 			string model = Generation.ShopWith (folder, text, replacement);
 			string output = Path.Combine (folder, "out");
 
-			Assert.StartsWith (message, Generation.Generate (model, output, false));
+			using (ModelGeneratorForm form = Generation.Form (model, output, false))
+			{
+				form.generate.PerformClick ();
+				Assert.StartsWith (message, form.outcome.Text);
+
+				// All of the message's lines fit in the label, and the label in the window.
+				int lines = form.outcome.Text.TrimEnd ().Split ('\n').Length;
+				Assert.True (form.outcome.Height >= lines * form.outcome.Font.Height, form.outcome.Height + " for " + lines + " lines");
+				Assert.True (form.outcome.Bottom <= form.ClientSize.Height && form.outcome.Right <= form.ClientSize.Width);
+			}
+
 			Assert.Equal (writes, Directory.Exists (output));
 		}
 	}
