@@ -33,7 +33,7 @@ namespace DBDPlugin_ModelGenerator
 			this.generate.Text = "Generate";
 			this.generate.SetBounds (10, 100, 90, 25);
 			this.progress.SetBounds (110, 100, 300, 25);
-			this.outcome.SetBounds (10, 135, 400, 30);
+			this.outcome.Location = new Point (10, 135);
 			// The outcome label grows with a message of several lines, and the window with it.
 			this.outcome.AutoSize = true;
 			this.AutoSize = true;
