@@ -550,10 +550,9 @@ namespace DBDPlugin_ModelGenerator
 				separator = "AND ";
 			}
 
-			outf.Write (tabs + "ORDER BY ");
-
+			// ORDER BY comes with the first sorted column: with none, there is no clause.
 			xdestPrimaryKeyColumns = this.PrimaryKeyColumns (xdestTable);
-			separator = String.Empty;
+			separator = tabs + "ORDER BY ";
 
 			foreach (XmlElement xdestPrimaryKeyColumn in xdestPrimaryKeyColumns)
 			{
@@ -2030,7 +2029,7 @@ namespace DBDPlugin_ModelGenerator
 			if (xgeneralizingTable != null)
 			{
 				// A subtype updates its parent's row first, then its own non-key columns.
-				// Select_fields and delete are chained to the parent in the same way.
+				// Select_fields is chained to the parent in the same way; delete, parent last.
 				outf.WriteLine (tabs + "parent::update ();");
 				outf.WriteLine (tabs);
 			}
@@ -2708,12 +2707,6 @@ namespace DBDPlugin_ModelGenerator
 			
 			XmlElement xgeneralizingTable = this.GeneralizingTable (xmlTable);
 
-			if (xgeneralizingTable != null)
-			{
-				outf.WriteLine (tabs + "parent::delete ();");
-				outf.WriteLine (tabs);
-			}
-
 			outf.Write (tabs + "$query = 'DELETE FROM " + tableName + " WHERE");
 
 			this.IncreaseTabs (ref tabs);
@@ -2732,6 +2725,13 @@ namespace DBDPlugin_ModelGenerator
 			outf.WriteLine (tabs);
 
 			this.GenerateDaoExecuteQuery (outf, ref tabs);
+
+			// A subtype's own row goes first, so that nothing references its parent row.
+			if (xgeneralizingTable != null)
+			{
+				outf.WriteLine (tabs);
+				outf.WriteLine (tabs + "parent::delete ();");
+			}
 			
 			this.DecreaseTabs (ref tabs);
 

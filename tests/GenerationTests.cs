@@ -162,6 +162,25 @@ namespace DBDPlugin_ModelGenerator.Tests
 		}
 
 		[Fact]
+		public void AChildQueryWithNoKeyColumnToSortHasNoOrderBy ()
+		{
+			string folder = Generation.NewFolder ();
+			string model = Generation.ShopWith (folder, "Kind=\"4\"", "Kind=\"0\"");
+			Assert.StartsWith ("Done", Generation.Generate (model, folder, false));
+			string dao = Regex.Replace (File.ReadAllText (Path.Combine (folder, "shop/data/customer_data_mysql.php")), @"\s+", " ");
+
+			Assert.Contains ("select ID from vip_customer WHERE ID = '.$this->parent->datasource->param_integer ($this->parent->keyarray ['ID']).' ';", dao);
+		}
+
+		[Fact]
+		public void ASubtypeDeletesItsOwnRowBeforeItsParentRow ()
+		{
+			string dao = File.ReadAllText (Path.Combine (GenerateShop ("MySQL"), "data/vip_customer_data_mysql.php"));
+
+			Assert.InRange (dao.IndexOf ("DELETE FROM vip_customer"), 0, dao.IndexOf ("parent::delete ()"));
+		}
+
+		[Fact]
 		public void TheRelationDataGetterReadsTheRelationField ()
 		{
 			string dao = File.ReadAllText (Path.Combine (GenerateShop ("MySQL"), "data/purchase_data_mysql.php"));
