@@ -255,7 +255,7 @@ namespace DBDPlugin_ModelGenerator
 				// Names are unique only per (relation name, destination table id). Two relations
 				// that share both would produce the same PHP class and variable names, so all
 				// collisions are gathered and reported in one exception.
-				string relationUniqueName = this.RelationName (xmlRelation) + this.DestTableName (xmlRelation);
+				string relationUniqueName = this.RelationName (xmlRelation) + this.DestTableId (xmlRelation);
 
 				if (check.Contains (relationUniqueName))
 				{
@@ -333,7 +333,7 @@ namespace DBDPlugin_ModelGenerator
 			}
 		}
 
-		private void GenerateDaoKeyarrayFromArray (XmlElement xmlTable, TextWriter outf, ref string tabs)
+		private void GenerateDaoKeyarrayFromQuery (XmlElement xmlTable, TextWriter outf, ref string tabs)
 		{
 			outf.WriteLine (tabs + "function & keyarray_from_query (& $array)");
 			outf.WriteLine (tabs + "{");
@@ -538,10 +538,10 @@ namespace DBDPlugin_ModelGenerator
 			// The WHERE clause uses the source table's key. Each source key column is mapped
 			// through FKFields to its destination column, and its value is taken from the parent's
 			// key array. This throws if a source key column has no FKFields entry.
-			xdestPrimaryKeyColumns = this.PrimaryKeyColumns (xsrcTable);
+			XmlNodeList xsrcPrimaryKeyColumns = this.PrimaryKeyColumns (xsrcTable);
 			separator = String.Empty;
 
-			foreach (XmlElement xsrcPrimaryKeyColumn in xdestPrimaryKeyColumns)
+			foreach (XmlElement xsrcPrimaryKeyColumn in xsrcPrimaryKeyColumns)
 			{
 				XmlElement xrelationDestColumn = this.ForeignKeyCorrespondingDestColumn (xmlRelation, xsrcPrimaryKeyColumn);
 				string paramAdapterMethodName = this.DbParamAdapterMethodName (xrelationDestColumn);
@@ -551,7 +551,6 @@ namespace DBDPlugin_ModelGenerator
 			}
 
 			// ORDER BY comes with the first sorted column: with none, there is no clause.
-			xdestPrimaryKeyColumns = this.PrimaryKeyColumns (xdestTable);
 			separator = tabs + "ORDER BY ";
 
 			foreach (XmlElement xdestPrimaryKeyColumn in xdestPrimaryKeyColumns)
@@ -869,15 +868,15 @@ namespace DBDPlugin_ModelGenerator
 		/// </summary>
 		private bool IsAutoIncrementColumnIncludeGeneralizations (XmlElement xmlColumn)
 		{
-			XmlElement xsrcTable = (XmlElement) xmlColumn.SelectSingleNode ("../..");
-			XmlElement xgeneralizationRelation = this.GeneralizationRelation (xsrcTable);
+			XmlElement xtable = (XmlElement) xmlColumn.SelectSingleNode ("../..");
+			XmlElement xgeneralizationRelation = this.GeneralizationRelation (xtable);
 
 			if (xgeneralizationRelation == null)
 				return this.IsAutoIncrementColumn (xmlColumn);
 			else
 			{
-				XmlElement xdestColumn = this.ForeignKeyCorrespondingStartColumn (xgeneralizationRelation, xmlColumn);
-				return this.IsAutoIncrementColumnIncludeGeneralizations (xdestColumn);
+				XmlElement xparentColumn = this.ForeignKeyCorrespondingStartColumn (xgeneralizationRelation, xmlColumn);
+				return this.IsAutoIncrementColumnIncludeGeneralizations (xparentColumn);
 			}
 		}
 
@@ -1080,22 +1079,22 @@ namespace DBDPlugin_ModelGenerator
 
 		private XmlElement SourceTable (XmlElement relation)
 		{
-			string srcTableId = this.SourceTableName (relation);
+			string srcTableId = this.SourceTableId (relation);
 			return (XmlElement) relation.OwnerDocument.SelectSingleNode ("/DBMODEL/METADATA/TABLES/TABLE [@ID = " + srcTableId + "]");
 		}
 
 		private XmlElement DestTable (XmlElement relation)
 		{
-			string destTableId = this.DestTableName (relation);
+			string destTableId = this.DestTableId (relation);
 			return (XmlElement) relation.OwnerDocument.SelectSingleNode ("/DBMODEL/METADATA/TABLES/TABLE [@ID = " + destTableId + "]");
 		}
 
-		private string SourceTableName (XmlElement relation)
+		private string SourceTableId (XmlElement relation)
 		{
 			return relation.GetAttribute ("SrcTable");
 		}
 
-		private string DestTableName (XmlElement relation)
+		private string DestTableId (XmlElement relation)
 		{
 			return relation.GetAttribute ("DestTable");
 		}
@@ -1510,21 +1509,21 @@ namespace DBDPlugin_ModelGenerator
 		{
 			string tableId = xmlTable.GetAttribute ("ID");
 			string xpath = "/DBMODEL/METADATA/RELATIONS/RELATION" + " [@SrcTable = '" + tableId + "']";
-			XmlNodeList xrelationsEnd = xmlTable.OwnerDocument.SelectNodes (xpath);
-			return xrelationsEnd;
+			XmlNodeList xrelationsStart = xmlTable.OwnerDocument.SelectNodes (xpath);
+			return xrelationsStart;
 		}
 
 		private ArrayList RelationsEndNotInPrimaryKey (XmlElement xmlTable)
 		{
 			ArrayList xrelationsEnd = new ArrayList ();
-			return this.RelationsNotEndInPrimaryKey (xmlTable, xrelationsEnd);
+			return this.RelationsEndNotInPrimaryKey (xmlTable, xrelationsEnd);
 		}
 		
-		private ArrayList RelationsNotEndInPrimaryKey (XmlElement xmlTable, ArrayList xmlRelationsEnd)
+		private ArrayList RelationsEndNotInPrimaryKey (XmlElement xmlTable, ArrayList xmlRelationsEnd)
 		{
-			XmlNodeList xkeyColumns = this.NonPrimaryKeyColumns (xmlTable);
+			XmlNodeList xcolumns = this.NonPrimaryKeyColumns (xmlTable);
 			
-			foreach (XmlElement xcolumn in xkeyColumns)
+			foreach (XmlElement xcolumn in xcolumns)
 			{
 				XmlNodeList xrelations = this.RelationsEnd (xcolumn);
 				
@@ -1723,7 +1722,7 @@ namespace DBDPlugin_ModelGenerator
 
 				this.GenerateDaoConstructor (xmlTable, outf, ref tabs);
 
-				this.GenerateDaoKeyarrayFromArray (xmlTable, outf, ref tabs);
+				this.GenerateDaoKeyarrayFromQuery (xmlTable, outf, ref tabs);
 
 				this.GenerateDaoFields (xmlTable, outf, ref tabs);
 
@@ -2048,7 +2047,7 @@ namespace DBDPlugin_ModelGenerator
 			xcolumns = this.NonPrimaryKeyColumns (xmlTable);
 
 			foreach (XmlElement xcolumn in xcolumns)
-				this.GenereateDaoFieldEqualityStmt (xcolumn, ",", ref initialSeparator, outf, ref tabs);
+				this.GenerateDaoFieldEqualityStmt (xcolumn, ",", ref initialSeparator, outf, ref tabs);
 			
 			outf.WriteLine (tabs);
 			outf.Write (tabs + "WHERE");
@@ -2057,7 +2056,7 @@ namespace DBDPlugin_ModelGenerator
 			xcolumns = this.PrimaryKeyColumns (xmlTable);
 
 			foreach (XmlElement xcolumn in xcolumns)
-				this.GenereateDaoFieldEqualityStmt (xcolumn, "AND", ref initialSeparator, outf, ref tabs);
+				this.GenerateDaoFieldEqualityStmt (xcolumn, "AND", ref initialSeparator, outf, ref tabs);
 				
 			outf.WriteLine (tabs);
 
@@ -2456,12 +2455,12 @@ namespace DBDPlugin_ModelGenerator
 			return destColumnName;
 		}
 		
-		private void GenereateDaoFieldEqualityStmt (XmlElement xmlColumn, string separator, ref string initialSeparator, TextWriter outf, ref string tabs)
+		private void GenerateDaoFieldEqualityStmt (XmlElement xmlColumn, string separator, ref string initialSeparator, TextWriter outf, ref string tabs)
 		{
-			this.GenereateDaoFieldEqualityStmt (xmlColumn, separator, ref initialSeparator, outf, ref tabs, null);
+			this.GenerateDaoFieldEqualityStmt (xmlColumn, separator, ref initialSeparator, outf, ref tabs, null);
 		}
 
-		private void GenereateDaoFieldEqualityStmt (XmlElement xmlColumn, string separator, ref string initialSeparator, TextWriter outf, ref string tabs, string columnPrefix)
+		private void GenerateDaoFieldEqualityStmt (XmlElement xmlColumn, string separator, ref string initialSeparator, TextWriter outf, ref string tabs, string columnPrefix)
 		{
 			string fieldName = this.FieldName (xmlColumn);
 
@@ -2556,7 +2555,7 @@ namespace DBDPlugin_ModelGenerator
 
 			string initialSeparator = string.Empty;
 			foreach (XmlElement xcolumn in xcolumns)
-				this.GenereateDaoFieldEqualityStmt (xcolumn, "AND", ref initialSeparator, outf, ref tabs, "a");
+				this.GenerateDaoFieldEqualityStmt (xcolumn, "AND", ref initialSeparator, outf, ref tabs, "a");
 			outf.WriteLine (tabs);
 
 			this.DecreaseTabs (ref tabs);
@@ -2645,14 +2644,14 @@ namespace DBDPlugin_ModelGenerator
 				XmlElement xcolumn = xtableColumn;
 				string columnName = this.ColumnName (xcolumn);
 				string fieldName = this.FieldName (xcolumn);
-				string paramAdapterMethodName = this.DbResultAdapterMethodName (xcolumn);
+				string resultAdapterMethodName = this.DbResultAdapterMethodName (xcolumn);
 				XmlNodeList xrelationsEnd = this.RelationsEndSearchGeneralization (xcolumn);
 
 				// Relation-backed non-key columns are skipped here; they are loaded as key arrays
 				// below.
 				if (xrelationsEnd.Count == 0)
 				{
-					outf.WriteLine (tabs + "$this->" + fieldName + " = $this->datasource->" + paramAdapterMethodName + " ($array ['" + columnName + "']);");
+					outf.WriteLine (tabs + "$this->" + fieldName + " = $this->datasource->" + resultAdapterMethodName + " ($array ['" + columnName + "']);");
 				}
 				
 				index++;
@@ -2676,8 +2675,8 @@ namespace DBDPlugin_ModelGenerator
 					{
 						string sourceColumnName = (string) destSourceMapping [destColumnName];
 						XmlElement xsrcColumn = this.ColumnOfName (xmlTable, sourceColumnName);
-						string columnType = this.DbResultAdapterMethodName (xsrcColumn);
-						outf.WriteLine (tabs + "'" + destColumnName + "' => $this->datasource->" + columnType + " ($array ['" + sourceColumnName + "']),");
+						string resultAdapterMethodName = this.DbResultAdapterMethodName (xsrcColumn);
+						outf.WriteLine (tabs + "'" + destColumnName + "' => $this->datasource->" + resultAdapterMethodName + " ($array ['" + sourceColumnName + "']),");
 					}
 
 					this.DecreaseTabs (ref tabs);
@@ -2715,7 +2714,7 @@ namespace DBDPlugin_ModelGenerator
 			XmlNodeList xcolumns = this.PrimaryKeyColumns (xmlTable);
 
 			foreach (XmlElement xcolumn in xcolumns)
-				this.GenereateDaoFieldEqualityStmt (xcolumn, "AND", ref initialSeparator, outf, ref tabs);
+				this.GenerateDaoFieldEqualityStmt (xcolumn, "AND", ref initialSeparator, outf, ref tabs);
 
 			outf.WriteLine (tabs);
 
