@@ -441,7 +441,7 @@ namespace DBDPlugin_ModelGenerator
 					string relationVariableName = this.RelationVariableName (xrelation);
 
 					outf.WriteLine (tabs);
-					outf.WriteLine (tabs + "class " + relationVariableName + " extends " + this.modelName + "_relation_" + this.dbType.ToLower () + "");
+					outf.WriteLine (tabs + "class " + relationVariableName + " extends " + this.modelName + "_relation_" + this.dbType.ToLower ());
 					outf.WriteLine (tabs + "{");
 
 					this.IncreaseTabs (ref tabs);
@@ -560,7 +560,7 @@ namespace DBDPlugin_ModelGenerator
 				// fixed by the WHERE clause are left out of ORDER BY.
 				try
 				{
-					XmlElement sortingSrcColumn = this.ForeignKeyCorrespondingStartColumn (xmlRelation, xdestPrimaryKeyColumn);
+					this.ForeignKeyCorrespondingStartColumn (xmlRelation, xdestPrimaryKeyColumn);
 				}
 				catch
 				{
@@ -606,11 +606,10 @@ namespace DBDPlugin_ModelGenerator
 			this.IncreaseTabs (ref tabs);
 			
 			XmlNodeList xcolumns = xmlTable.SelectNodes ("COLUMNS/COLUMN");
-			XmlNodeList xrelationsEnd;
 
 			foreach (XmlElement xcolumn in xcolumns)
 			{
-				xrelationsEnd = this.RelationsEnd (xcolumn);
+				XmlNodeList xrelationsEnd = this.RelationsEnd (xcolumn);
 
 				// For non-generalization relations that end in a key column, the related object is
 				// fetched first. GenerateCreateConstructorParamsFromKeyArray passes it as
@@ -692,11 +691,9 @@ namespace DBDPlugin_ModelGenerator
 		{
 			XmlNodeList xkeyColumns = this.PrimaryKeyColumns (xmlTable);
 			ArrayList xrelationsWritten = new ArrayList ();
-			int index = 0;
 
-			foreach (XmlElement xcolumn in xkeyColumns)
+			foreach (XmlElement xsrcColumn in xkeyColumns)
 			{
-				XmlElement xsrcColumn = xcolumn;
 				string fieldName = this.FieldName (xsrcColumn);
 				string data = null;
 			
@@ -720,19 +717,15 @@ namespace DBDPlugin_ModelGenerator
 					data = "$this->" + fieldName;
 
 				outf.Write (", " + data);
-				
-				index++;
 			}
 		}
 
 		private void GenerateDaoFieldInitFromKeyArray (XmlElement xmlTable, TextWriter outf, ref string tabs)
 		{
 			XmlNodeList xkeyColumns = this.PrimaryKeyColumns (xmlTable);
-			int index = 0;
 
-			foreach (XmlElement xcolumn in xkeyColumns)
+			foreach (XmlElement xsrcColumn in xkeyColumns)
 			{
-				XmlElement xsrcColumn = xcolumn;
 				string columnName = this.ColumnName (xsrcColumn);
 				string fieldName = this.FieldName (xsrcColumn);
 				XmlNodeList xrelationsEnd = this.RelationsEndSearchGeneralization (xsrcColumn);
@@ -751,23 +744,21 @@ namespace DBDPlugin_ModelGenerator
 
 					outf.WriteLine (tabs + "$this->" + fieldName + " = " + data + ";");
 				}
-				
-				index++;
 			}
 
 			// For relations ending in the key, the foreign-key columns are copied out of $keyarray
 			// into a per-relation key array, so the related object can be resolved later. This
 			// uses the default FKFields direction: the left names become keys and the right names
 			// are read from $keyarray.
-			foreach (XmlElement xrelationStart in this.RelationsEndInPrimaryKey (xmlTable))
+			foreach (XmlElement xrelationEnd in this.RelationsEndInPrimaryKey (xmlTable))
 			{
-				if (!this.IsGeneralization (xrelationStart))
+				if (!this.IsGeneralization (xrelationEnd))
 				{
-					string relationName = this.RelationName (xrelationStart);
+					string relationName = this.RelationName (xrelationEnd);
 					outf.WriteLine (tabs + "$" + relationName + "_keyarray = array (");
 					this.IncreaseTabs (ref tabs);
 
-					Hashtable destSourceMapping = this.ForeignKeyColumnMapping (xrelationStart);
+					Hashtable destSourceMapping = this.ForeignKeyColumnMapping (xrelationEnd);
 
 					foreach (string destColumnName in destSourceMapping.Keys)
 					{
@@ -965,7 +956,6 @@ namespace DBDPlugin_ModelGenerator
 
 		private void GenerateConstructorParametersFromKeyArray (XmlElement xmlTable, TextWriter outf, ref string tabs)
 		{
-			XmlNodeList xrelationsEnd = null;
 			ArrayList xrelationsEndList = this.RelationsEndInPrimaryKeySearchGeneralization (xmlTable);
 			
 			foreach (XmlElement xrelation in xrelationsEndList)
@@ -985,9 +975,7 @@ namespace DBDPlugin_ModelGenerator
 		
 		private bool IsGeneralization (XmlElement xmlRelation)
 		{
-			bool isGeneralization = this.RelationKindOfRelation (xmlRelation) == RelationKind.Generalization;
-
-			return isGeneralization;
+			return this.RelationKindOfRelation (xmlRelation) == RelationKind.Generalization;
 		}
 
 		private RelationKind RelationKindOfRelation (XmlElement xmlRelation)
@@ -1048,22 +1036,18 @@ namespace DBDPlugin_ModelGenerator
 
 		private XmlNodeList PrimaryKeyColumns (XmlElement xmlTable)
 		{
-			string xpath = "COLUMNS/COLUMN [@PrimaryKey = 1]";
-			XmlNodeList nodes = xmlTable.SelectNodes (xpath);
-			return nodes;
+			return xmlTable.SelectNodes ("COLUMNS/COLUMN [@PrimaryKey = 1]");
 		}
 
 		private XmlElement PrimaryKeyColumn (XmlElement xmlTable, int index)
 		{
-			string xpath = "COLUMNS/COLUMN [@PrimaryKey = 1]" + "[position () = " + (index + 1) + "]";
+			string xpath = "COLUMNS/COLUMN [@PrimaryKey = 1][position () = " + (index + 1) + "]";
 			return (XmlElement) xmlTable.SelectSingleNode (xpath);
 		}
 
 		private XmlNodeList NonPrimaryKeyColumns (XmlElement xmlTable)
 		{
-			string xpath = "COLUMNS/COLUMN [@PrimaryKey = 0]";
-			XmlNodeList nodes = xmlTable.SelectNodes (xpath);
-			return nodes;
+			return xmlTable.SelectNodes ("COLUMNS/COLUMN [@PrimaryKey = 0]");
 		}
 
 		private bool IsPrimaryKeyColumn (XmlElement xmlColumn)
@@ -1438,8 +1422,7 @@ namespace DBDPlugin_ModelGenerator
 			// null when there is no such relation. Only the first match is used, so single
 			// inheritance is assumed.
 			string xpath = "/DBMODEL/METADATA/TABLES/TABLE [RELATIONS_START/RELATION_START/@ID = /DBMODEL/METADATA/RELATIONS/RELATION [@DestTable = '" + destTableId + "'][@Kind = " + (int) RelationKind.Generalization + "]/@ID]";
-			XmlElement xgeneralizingTable = (XmlElement) xmlTable.OwnerDocument.SelectSingleNode (xpath);
-			return xgeneralizingTable;
+			return (XmlElement) xmlTable.OwnerDocument.SelectSingleNode (xpath);
 		}
 
 		private XmlElement GeneralizationRelation (XmlElement xmlTable)
@@ -1448,8 +1431,7 @@ namespace DBDPlugin_ModelGenerator
 			// Same lookup as GeneralizingTable, but returns the generalization relation itself so
 			// its FKFields can map this table's columns onto the parent's columns.
 			string xpath = "/DBMODEL/METADATA/RELATIONS/RELATION [@DestTable = '" + destTableId + "'][@Kind = " + (int) RelationKind.Generalization + "]";
-			XmlElement xgeneralizingRelation = (XmlElement) xmlTable.OwnerDocument.SelectSingleNode (xpath);
-			return xgeneralizingRelation;
+			return (XmlElement) xmlTable.OwnerDocument.SelectSingleNode (xpath);
 		}
 
 		private XmlNodeList SpecializedTables (XmlElement xmlTable)
@@ -1458,8 +1440,7 @@ namespace DBDPlugin_ModelGenerator
 			// Inverse of GeneralizingTable. It returns every table at the end of a generalization
 			// relation that starts at this table, which are its direct subtypes.
 			string xpath = "/DBMODEL/METADATA/TABLES/TABLE [RELATIONS_END/RELATION_END/@ID = /DBMODEL/METADATA/RELATIONS/RELATION [@SrcTable = '" + srcTableId + "'][@Kind = " + (int) RelationKind.Generalization + "]/@ID]";
-			XmlNodeList xspecializedTables = xmlTable.OwnerDocument.SelectNodes (xpath);
-			return xspecializedTables;
+			return xmlTable.OwnerDocument.SelectNodes (xpath);
 		}
 
 		private ArrayList SpecializedTablesRecursively (XmlElement xmlTable)
@@ -1493,24 +1474,21 @@ namespace DBDPlugin_ModelGenerator
 			// named CODE does not match PARENT_CODE=XCODE\n. It does match any entry whose right
 			// side is exactly CODE.
 			string xpath = "/DBMODEL/METADATA/RELATIONS/RELATION [@DestTable = '" + tableId + "'][contains (@FKFields, '=" + columnName + "\\n')]";
-			XmlNodeList xrelationsEnd = xmlColumn.OwnerDocument.SelectNodes (xpath);
-			return xrelationsEnd;
+			return xmlColumn.OwnerDocument.SelectNodes (xpath);
 		}
 
 		private XmlNodeList RelationsEndOfTable (XmlElement xmlTable)
 		{
 			string tableId = xmlTable.GetAttribute ("ID");
-			string xpath = "/DBMODEL/METADATA/RELATIONS/RELATION" + " [@DestTable = '" + tableId + "']";
-			XmlNodeList xrelationsEnd = xmlTable.OwnerDocument.SelectNodes (xpath);
-			return xrelationsEnd;
+			string xpath = "/DBMODEL/METADATA/RELATIONS/RELATION [@DestTable = '" + tableId + "']";
+			return xmlTable.OwnerDocument.SelectNodes (xpath);
 		}
 
 		private XmlNodeList RelationsStartOfTable (XmlElement xmlTable)
 		{
 			string tableId = xmlTable.GetAttribute ("ID");
-			string xpath = "/DBMODEL/METADATA/RELATIONS/RELATION" + " [@SrcTable = '" + tableId + "']";
-			XmlNodeList xrelationsStart = xmlTable.OwnerDocument.SelectNodes (xpath);
-			return xrelationsStart;
+			string xpath = "/DBMODEL/METADATA/RELATIONS/RELATION [@SrcTable = '" + tableId + "']";
+			return xmlTable.OwnerDocument.SelectNodes (xpath);
 		}
 
 		private ArrayList RelationsEndNotInPrimaryKey (XmlElement xmlTable)
@@ -1620,7 +1598,7 @@ namespace DBDPlugin_ModelGenerator
 
 		private XmlElement ColumnOfName (XmlElement xmlTable, string columnName)
 		{
-			return (XmlElement) xmlTable.SelectSingleNode ("COLUMNS/COLUMN" + " [@ColName = '" + columnName + "']");
+			return (XmlElement) xmlTable.SelectSingleNode ("COLUMNS/COLUMN [@ColName = '" + columnName + "']");
 		}
 
 		private bool IsColumnBelongsToRelationEnd (XmlElement xmlColumn)
@@ -1673,7 +1651,7 @@ namespace DBDPlugin_ModelGenerator
 		private string DaoName (XmlElement xmlTable)
 		{
 			// A null table stands for the root, whose DAO base class is "<model>_data_<dbtype>".
-			return xmlTable != null ? this.DaoName (this.TableName (xmlTable)) : "" + this.modelName + "_data_" + this.dbType.ToLower () + "";
+			return xmlTable != null ? this.DaoName (this.TableName (xmlTable)) : this.modelName + "_data_" + this.dbType.ToLower ();
 		}
 
 		private string DaoName (string tablename)
@@ -1834,7 +1812,6 @@ namespace DBDPlugin_ModelGenerator
 						XmlElement xdestColumn = this.PrimaryKeyColumn (xspecializedTable, paramIndex);
 						
 						string columnName = this.ColumnName (xsrcColumn);
-						string fieldName = this.FieldName (xsrcColumn);
 						outf.WriteLine (separator);
 						
 						string data = "$keyarray ['" + columnName + "']";
@@ -2033,8 +2010,6 @@ namespace DBDPlugin_ModelGenerator
 				outf.WriteLine (tabs);
 			}
 
-			XmlNodeList xcolumns = this.NonPrimaryKeyColumns (xmlTable);
-			
 			this.GenerateDaoKeyArrayVariables (xmlTable, outf, ref tabs);
 			
 			outf.WriteLine (tabs);
@@ -2043,8 +2018,7 @@ namespace DBDPlugin_ModelGenerator
 			this.IncreaseTabs (ref tabs);
 
 			string initialSeparator = string.Empty;
-			
-			xcolumns = this.NonPrimaryKeyColumns (xmlTable);
+			XmlNodeList xcolumns = this.NonPrimaryKeyColumns (xmlTable);
 
 			foreach (XmlElement xcolumn in xcolumns)
 				this.GenerateDaoFieldEqualityStmt (xcolumn, ",", ref initialSeparator, outf, ref tabs);
@@ -2128,9 +2102,7 @@ namespace DBDPlugin_ModelGenerator
 			{
 				this.GenerateDaoKeyArrayVariables (xmlTable, outf, ref tabs);
 				
-				XmlNodeList xcolumns;
-				
-				xcolumns = xmlTable.SelectNodes ("COLUMNS/COLUMN");
+				XmlNodeList xcolumns = xmlTable.SelectNodes ("COLUMNS/COLUMN");
 
 				outf.Write (tabs + "$query = 'INSERT INTO " + tablename + " (");
 
@@ -2174,17 +2146,13 @@ namespace DBDPlugin_ModelGenerator
 						data = "$this->" + fieldName;
 					
 					string defaultValue = this.GetDefaultValue (xcolumn);
+					string paramAdapterMethodName = this.DbParamAdapterMethodName (xcolumn);
 					
 					// A non-empty DefaultValue from the model is passed as a second argument to
 					// the param_ adapter, adapted by the same method. It is inserted verbatim into
 					// the PHP text, so it must already be a valid PHP expression.
 					if (defaultValue != null && defaultValue.Length > 0)
-					{
-						string adapterMethodName = this.DbParamAdapterMethodName (xcolumn);
-						data = data + ", $this->datasource->" + adapterMethodName + "(" + defaultValue + ")";
-					}
-					
-					string paramAdapterMethodName = this.DbParamAdapterMethodName (xcolumn);
+						data = data + ", $this->datasource->" + paramAdapterMethodName + "(" + defaultValue + ")";
 
 					outf.Write (tabs + "'.$this->datasource->" + paramAdapterMethodName + "(" + data + ").'");
 					
@@ -2394,8 +2362,7 @@ namespace DBDPlugin_ModelGenerator
 				// The extra index++ skips the 'n' so it is not appended to the next entry.
 				if (selectedChar == '\\' && index < fkfields.Length - 1 && fkfields [index + 1] == 'n')
 				{
-					string l = buffer.ToString ();
-					string[] tokens = l.Split (new char[] {'='});
+					string[] tokens = buffer.ToString ().Split ('=');
 
 					if (targetInKey)
 						mapping [tokens [1].Trim ()] = tokens [0].Trim ();	
@@ -2417,8 +2384,7 @@ namespace DBDPlugin_ModelGenerator
 		{
 			string srcColumnName = this.ForeignKeyCorrespondingStartColumnName (xmlRelation, destColumn);
 			XmlElement xsrcTable = this.SourceTable (xmlRelation);
-			XmlElement xsrcColumn = this.ColumnOfName (xsrcTable, srcColumnName);
-			return xsrcColumn;
+			return this.ColumnOfName (xsrcTable, srcColumnName);
 		}
 		
 		private string ForeignKeyCorrespondingStartColumnName (XmlElement xmlRelation, XmlElement destColumn)
@@ -2439,8 +2405,7 @@ namespace DBDPlugin_ModelGenerator
 		{
 			string destColumnName = this.ForeignKeyCorrespondingDestColumnName (xmlRelation, sourceColumn);
 			XmlElement xdestTable = this.DestTable (xmlRelation);
-			XmlElement xdestColumn = this.ColumnOfName (xdestTable, destColumnName);
-			return xdestColumn;
+			return this.ColumnOfName (xdestTable, destColumnName);
 		}
 		
 		private string ForeignKeyCorrespondingDestColumnName (XmlElement xmlRelation, XmlElement sourceColumn)
@@ -2480,14 +2445,11 @@ namespace DBDPlugin_ModelGenerator
 				data = "$this->" + fieldName;
 			
 			string defaultValue = this.GetDefaultValue (xmlColumn);
+			string paramAdapterMethodName = this.DbParamAdapterMethodName (xmlColumn);
 			
 			if (defaultValue != null && defaultValue.Length > 0)
-			{
-				string adapterMethodName = this.DbParamAdapterMethodName (xmlColumn);
-				data = data + ", $this->datasource->" + adapterMethodName + "(" + defaultValue + ")";
-			}
+				data = data + ", $this->datasource->" + paramAdapterMethodName + "(" + defaultValue + ")";
 			
-			string paramAdapterMethodName = this.DbParamAdapterMethodName (xmlColumn);
 			// Column names in equality conditions are the lowercased field names, which relies on
 			// case-insensitive column names in the database.
 			outf.Write (tabs + (columnPrefix != null ? columnPrefix + '.' : string.Empty) + fieldName + " = '.$this->datasource->" + paramAdapterMethodName + "(" + data + ").'");
@@ -2522,7 +2484,7 @@ namespace DBDPlugin_ModelGenerator
 				// table itself is a, its parent is b, the grandparent is c, and so on. Example:
 				// for C extends B extends A, the query starts "SELECT * FROM c AS a, b AS b, a AS
 				// c". Past 25 ancestors the aliases would leave the letters.
-				buffer.Append (", " + xgeneralizingTableName + " AS " + ((char) (('a') + joinCount)));
+				buffer.Append (", " + xgeneralizingTableName + " AS " + ((char) ('a' + joinCount)));
 				xgeneralizingTable = this.GeneralizingTable (xgeneralizingTable);
 			}
 
@@ -2541,7 +2503,7 @@ namespace DBDPlugin_ModelGenerator
 				foreach (XmlElement xcolumn in xcolumns)
 				{
 					string columnName = this.ColumnName (xcolumn);
-					buffer.Append (separator + "a." + columnName + " = " + ((char) (('a') + joinCount)) + "." + columnName);
+					buffer.Append (separator + "a." + columnName + " = " + ((char) ('a' + joinCount)) + "." + columnName);
 					separator = " AND ";
 				}
 			}
@@ -2637,11 +2599,9 @@ namespace DBDPlugin_ModelGenerator
 			}
 
 			XmlNodeList xcolumns = this.NonPrimaryKeyColumns (xmlTable);
-			int index = 0;
 
-			foreach (XmlElement xtableColumn in xcolumns)
+			foreach (XmlElement xcolumn in xcolumns)
 			{
-				XmlElement xcolumn = xtableColumn;
 				string columnName = this.ColumnName (xcolumn);
 				string fieldName = this.FieldName (xcolumn);
 				string resultAdapterMethodName = this.DbResultAdapterMethodName (xcolumn);
@@ -2653,8 +2613,6 @@ namespace DBDPlugin_ModelGenerator
 				{
 					outf.WriteLine (tabs + "$this->" + fieldName + " = $this->datasource->" + resultAdapterMethodName + " ($array ['" + columnName + "']);");
 				}
-				
-				index++;
 			}
 
 			foreach (XmlElement xrelationEnd in this.RelationsEndNotInPrimaryKey (xmlTable))
@@ -2747,7 +2705,7 @@ namespace DBDPlugin_ModelGenerator
 			InstanceFactory instanceFactory = new InstanceFactory (file);
 			// The factory is expected to return an object array whose first element is a
 			// configured ModelGenerator.
-			ModelGenerator modelGenerator = (ModelGenerator) ((object[]) instanceFactory [typeof (ModelGenerator)])[0];
+			ModelGenerator modelGenerator = (ModelGenerator) instanceFactory [typeof (ModelGenerator)][0];
 			
 			// The first command-line argument is the model file. Running with no argument throws
 			// IndexOutOfRangeException.
